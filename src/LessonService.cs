@@ -403,6 +403,7 @@ namespace NetExamClient
         /// </summary>
         public virtual void SetBonusTicketRequest()
         {
+            _srvClient.SendActiveBlocks(BonusBlocks);
             _srvClient.RequestBonusTicket();
             _srvClient.SetClientStatus(ClientTestingStatus.ProcessingBonusTicket);
         }

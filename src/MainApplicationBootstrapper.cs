@@ -95,6 +95,7 @@ namespace NetExamClient
                 // until the client raises Registered.
                 var svc = serviceLocator.ResolveType<ISrvClient>();
                 svc.Registered += ServerVersionConfigureContainer;
+                svc.Connect();
                 Logger.Trace("Initialize services ended");
             }
             catch (Exception e)

@@ -3,8 +3,6 @@ using Catel.IoC;
 using Catel.Logging;
 using Forward.NetExam;
 using Forward.NetExam.Common;
-using Forward.Proxy;
-using NetExamClient.Helpers;
 using NetExamClient.Service;
 using System;
 using System.Configuration;

@@ -9,6 +9,20 @@ namespace NetExamClient.Service
     /// </summary>
     public interface ISrvClient : IServerEventHandlers
     {
+        event Action<string> ExecuteDefault;
+        event Action<ClientInfo> ExecuteIsItYou;
+        event Action ExecuteInfo;
+        event Action ExecuteTicket;
+        event Action ExecuteInterrupt;
+        event Action<Guid, bool> ExecuteQuestion;
+        event Action<ClientTestingStatus> ChangedStatus;
+        event Action TicketLoading;
+        event Action TicketLoaded;
+        event Action Registered;
+        event Action SaveState;
+        event Action RestoreStateEvent;
+        event Action Shutdown;
+
         int WorkPlaceNum { get; }
         
         TimeSpan GetTimeOut();

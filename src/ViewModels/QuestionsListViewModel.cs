@@ -5,7 +5,6 @@ using System.Linq;
 using Catel.Collections;
 using Catel.Data;
 using Catel.MVVM;
-using Catel.Runtime.Serialization;
 using Catel.Services;
 using Forward.Toolkit.Annotations;
 using Forward.Toolkit.Extensions;

@@ -47,6 +47,7 @@ namespace NetExamClient.ViewModels
             ServerName = _serviceSettings.ServerName;
             Port = _serviceSettings.Port;
             WorkPlaceNum = _serviceSettings.WorkPlaceNum;
+            RunAutomatically = _serviceSettings.RunAutomatically;
         }
 
         /// <summary>
@@ -172,6 +173,7 @@ namespace NetExamClient.ViewModels
             // throwing.
             if (Port != null) _serviceSettings.Port = (int)Port;
             if (WorkPlaceNum != null) _serviceSettings.WorkPlaceNum = (int)WorkPlaceNum;
+            _serviceSettings.RunAutomatically = RunAutomatically;
             // Settings are written before the dialog closes with a true result.
             // CloseViewModelAsync is not awaited.
             _serviceSettings.SaveSettings();

@@ -1,0 +1,10 @@
+namespace NetExamClient.Service
+{
+    /// <summary>
+    ///     Настройки редакции продукта
+    /// </summary>
+    public interface IProductConfiguration
+    {
+        string SettingsFolder { get; }
+    }
+}
