@@ -6,7 +6,6 @@ using System.Linq;
 using System.Reflection;
 using System.Security.Cryptography;
 using System.ServiceModel;
-using System.Threading;
 using System.Xml.Linq;
 using SharedNetExam;
 using SharedNetExam.Legacy;
@@ -104,13 +103,8 @@ namespace NetExamServer
             Print($"Listening on {address}: {_workplaces.Length} workplaces, {_tickets.Length} tickets, data {dataFile}");
         }
 
-        /// <summary> Wakes the waiting GetEvents calls, so that they answer before the host closes, and closes it. </summary>
         public void Stop()
         {
-            lock (_gate)
-            {
-                Monitor.PulseAll(_gate);
-            }
             _host?.Close();
             _host = null;
         }
@@ -206,7 +200,9 @@ namespace NetExamServer
             lock (_gate)
             {
                 Log(id, "Unregister");
-                Find(id).PcId = null;
+                // A workplace whose number was refused has no registration to drop.
+                var w = int.TryParse(id, out var n) ? _workplaces.ElementAtOrDefault(n - 1) : null;
+                if (w != null) w.PcId = null;
             }
         }
 
@@ -306,10 +302,6 @@ namespace NetExamServer
                 {
                     Log(id, "GetEvents: not registered");
                     throw new FaultException<ClientNotRegisteredException>(new ClientNotRegisteredException { Id = id }, $"Workplace {id} is not registered");
-                }
-                if (w.Events.Count == 0)
-                {
-                    Monitor.Wait(_gate, 2000);
                 }
                 var events = w.Events.ToArray();
                 w.Events.Clear();
@@ -413,7 +405,6 @@ namespace NetExamServer
         private void Queue(Workplace w, string id, EventBase e)
         {
             w.Events.Add(e);
-            Monitor.PulseAll(_gate);
             Log(id, $"queued {e.GetType().Name}{(e is UpdateTimerEvent u ? " " + Format(u.Timeout) : "")}");
         }
 
