@@ -17,6 +17,7 @@ using NetExamClient.Service;
 using NetExamClient.Settings;
 using NetExamClient.ViewModels;
 using SharedNetExam;
+using SharedNetExam.WCF;
 using Xunit;
 
 [assembly: CollectionBehavior(DisableTestParallelization = true)]
@@ -31,6 +32,7 @@ namespace NetExamClient.Tests
     {
         private readonly StringBuilder _log = new StringBuilder();
         private readonly string _dataFile = Path.GetTempFileName();
+        public readonly int Port = FreePort();
         private Process _server;
         public readonly ISrvClient Client;
         public ILessonService Lesson;
@@ -40,7 +42,7 @@ namespace NetExamClient.Tests
             var exam = XDocument.Load(Path.Combine(Path.GetDirectoryName(typeof(Exam).Assembly.Location), "exam.xml"));
             editExam?.Invoke(exam.Root);
             exam.Save(_dataFile);
-            TestSettings.Current = new TestSettings { ServerName = "localhost", Port = FreePort(), WorkPlaceNum = workPlaceNum };
+            TestSettings.Stored = ("localhost", Port, workPlaceNum, false);
             StartServer();
 
             var serviceLocator = ServiceLocator.Default;
@@ -54,11 +56,37 @@ namespace NetExamClient.Tests
             serviceLocator.RegisterType<LessonModel>();
             serviceLocator.RegisterType<IServiceSettings, TestSettings>();
             serviceLocator.RegisterType<IProductConfiguration, NetExamProductConfiguration>();
+            serviceLocator.RegisterType<IMsgWindowService, TestMessages>();
             Client = serviceLocator.ResolveType<ISrvClient>();
             Client.Registered += ServerVersionConfigureContainer;
-            if (!register) return;
+            if (register) Register();
+        }
+
+        public void Register()
+        {
             Client.Connect();
-            Until(() => Lesson != null && Client.Status == SharedNetExam.WCF.ClientTestingStatus.None && Log.Contains("SendClientStatus None"));
+            Until(() => Lesson != null && Client.Status == ClientTestingStatus.None && Log.Contains("SendClientStatus None"));
+        }
+
+        /// <summary> Assigns the student and loads the ticket as the instructions page does, and starts the exam. </summary>
+        public void LoadTicket()
+        {
+            Command("assign 1");
+            Until(() => Lesson.Status == ELessonStatus.WaitIsItYou);
+            Lesson.NewLesson();
+            Client.LoadTicket().Wait();
+            Client.SetClientStatus(ClientTestingStatus.ProcessingTicket);
+        }
+
+        /// <summary> Marks each question of the ticket: answered right, wrong (indexes in <paramref name="wrong"/>) or, past <paramref name="answered"/>, not at all. </summary>
+        public void Mark(int answered, params int[] wrong)
+        {
+            var questions = Client.Ticket.Questions;
+            for (var i = 0; i < questions.Count; i++)
+            {
+                foreach (var answer in questions[i].Answers)
+                    answer.IsUserSelected = i < answered && answer.IsCorrect != wrong.Contains(i);
+            }
         }
 
         public string Log
@@ -74,7 +102,7 @@ namespace NetExamClient.Tests
         {
             var exe = Path.Combine(Path.GetDirectoryName(typeof(Exam).Assembly.Location), "NetExamServer.exe");
             var onMono = Type.GetType("Mono.Runtime") != null;
-            _server = Process.Start(new ProcessStartInfo(onMono ? "mono" : exe, $"{(onMono ? $"\"{exe}\" " : "")}{TestSettings.Current.Port} \"{_dataFile}\"")
+            _server = Process.Start(new ProcessStartInfo(onMono ? "mono" : exe, $"{(onMono ? $"\"{exe}\" " : "")}{Port} \"{_dataFile}\"")
             {
                 UseShellExecute = false,
                 RedirectStandardInput = true,
@@ -173,7 +201,7 @@ namespace NetExamClient.Tests
             Assert.True(met, "condition not met in time\n" + log?.Invoke());
         }
 
-        private static int FreePort()
+        public static int FreePort()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
@@ -197,30 +225,19 @@ namespace NetExamClient.Tests
     /// <summary> Stands in for ServiceSettings, whose WorkPlaceNum reaches WPF's App. </summary>
     public class TestSettings : IServiceSettings
     {
-        public static TestSettings Current;
-        public static TestSettings Stored = new TestSettings();
+        /// <summary> What the settings file holds. </summary>
+        public static (string ServerName, int Port, int WorkPlaceNum, bool RunAutomatically) Stored;
 
-        public TestSettings()
-        {
-            if (Current != null) CopyFrom(Current);
-        }
+        public TestSettings() => ReadSettings();
 
         public bool RunAutomatically { get; set; }
         public string ServerName { get; set; }
         public int Port { get; set; }
         public int WorkPlaceNum { get; set; }
 
-        public void SaveSettings() => Stored.CopyFrom(this);
+        public void SaveSettings() => Stored = (ServerName, Port, WorkPlaceNum, RunAutomatically);
 
-        public void ReadSettings() => CopyFrom(Stored);
-
-        private void CopyFrom(IServiceSettings other)
-        {
-            RunAutomatically = other.RunAutomatically;
-            ServerName = other.ServerName;
-            Port = other.Port;
-            WorkPlaceNum = other.WorkPlaceNum;
-        }
+        public void ReadSettings() => (ServerName, Port, WorkPlaceNum, RunAutomatically) = Stored;
     }
 
     /// <summary> Stands in for MsgWindowServiceImpl, which shows a WPF message box. </summary>
