@@ -31,10 +31,9 @@ namespace NetExamClient.Database
             {
                 if (missing.Length == 0) return;
                 var settings = ServiceLocator.Default.ResolveType<IServiceSettings>();
-                var address = new Uri($"net.tcp://{settings.ServerName}:{settings.Port}/NetExamService");
-                using (var client = new NetExamServiceClient(address, null, settings))
+                using (var client = new NetExamServiceClient(SrvClient.ServiceAddress(settings), null, settings))
                 {
-                    foreach (var image in client.GetImagesByHash(missing) ?? new List<SharedNetExam.WCF.ImageContract>())
+                    foreach (var image in client.GetImage(missing, false))
                         _cache[image.ID] = image.Data;
                 }
             });

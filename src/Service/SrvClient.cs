@@ -65,10 +65,13 @@ namespace NetExamClient.Service
         /// </summary>
         public void Connect()
         {
-            var address = new Uri($"net.tcp://{_serviceSettings.ServerName}:{_serviceSettings.Port}/NetExamService");
+            var address = ServiceAddress(_serviceSettings);
             Logger.Info("Connect {0}", address);
             _client = new NetExamServiceClient(address, this, _serviceSettings);
         }
+
+        internal static Uri ServiceAddress(IServiceSettings settings) =>
+            new Uri($"net.tcp://{settings.ServerName}:{settings.Port}/NetExamService");
 
         /// <summary>
         /// The server's remaining time: the student's time-out until the countdown starts, then the

@@ -83,6 +83,7 @@ namespace NetExamClient.Tests
                 Assert.Equal(4, questionsList.NotAnsweredCount);
                 Assert.EndsWith("Custom.html", info.WebAddress.LocalPath);
                 Assert.Equal("ИВАНОВ ИВАН ИВАНОВИЧ", info.StudentName);
+                Assert.NotEmpty(Database.ImageService.Instance.GetImage(exam.Client.Ticket.Questions[0].ImageId));
 
                 info.StartExam.Execute();
 
