@@ -188,18 +188,16 @@ namespace NetExamClient.Tests
         /// <summary> Types a command on the server's input. </summary>
         public void Command(string line) => _server.StandardInput.WriteLine(line);
 
-        public void Until(Func<bool> condition) => Wait(condition, () => Log);
-
-        /// <summary> Waits for the server's output to show this. </summary>
-        public void Logged(string text) => Until(() => Log.Contains(text));
-
-        public static void Wait(Func<bool> condition, Func<string> log = null)
+        public void Until(Func<bool> condition)
         {
             var end = DateTime.Now.AddSeconds(20);
             bool met;
             while (!(met = condition()) && DateTime.Now < end) Thread.Sleep(50);
-            Assert.True(met, "condition not met in time\n" + log?.Invoke());
+            Assert.True(met, "condition not met in time\n" + Log);
         }
+
+        /// <summary> Waits for the server's output to show this. </summary>
+        public void Logged(string text) => Until(() => Log.Contains(text));
 
         public static int FreePort()
         {
