@@ -56,9 +56,6 @@ namespace NetExamServer
         private Dictionary<Guid, byte[]> _images;
         private Workplace[] _workplaces;
 
-        /// <summary> Where each call and command is printed, one line each. </summary>
-        public TextWriter Out { get; set; } = Console.Out;
-
         /// <summary> Loads the data file (default: exam.xml beside this assembly) and listens on net.tcp://localhost:{port}/NetExamService. </summary>
         public void Start(int port, string dataFile = null)
         {
@@ -85,7 +82,6 @@ namespace NetExamServer
             };
             _blocks = exam.Elements("block").Select(b => new WeltetorBlockContract
             {
-                BlockNum = (int)b.Attribute("num"),
                 TestName = (string)b.Attribute("testName"),
                 CategoryName = (string)b.Attribute("category"),
                 SubsectionName = (string)b.Attribute("subsection"),
@@ -301,7 +297,7 @@ namespace NetExamServer
                 if (w.PcId == null)
                 {
                     Log(id, "GetEvents: not registered");
-                    throw new FaultException<ClientNotRegisteredException>(new ClientNotRegisteredException { Id = id }, $"Workplace {id} is not registered");
+                    throw new FaultException<ClientNotRegisteredException>(new ClientNotRegisteredException(), $"Workplace {id} is not registered");
                 }
                 var events = w.Events.ToArray();
                 w.Events.Clear();
@@ -486,8 +482,8 @@ namespace NetExamServer
         {
             lock (_gate)
             {
-                Out.WriteLine(line);
-                Out.Flush();
+                Console.WriteLine(line);
+                Console.Out.Flush();
             }
         }
     }

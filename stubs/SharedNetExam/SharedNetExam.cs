@@ -19,7 +19,6 @@ namespace SharedNetExam
     [DataContract]
     public class WeltetorBlockContract
     {
-        [DataMember] public int BlockNum { get; set; }
         [DataMember] public string TestName { get; set; }
         [DataMember] public string CategoryName { get; set; }
         [DataMember] public string SubsectionName { get; set; }

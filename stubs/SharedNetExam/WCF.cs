@@ -164,6 +164,5 @@ namespace SharedNetExam.WCF.Exceptions
     [DataContract]
     public class ClientNotRegisteredException
     {
-        [DataMember] public string Id { get; set; }
     }
 }

@@ -145,23 +145,20 @@ namespace Catel.Data
 
     public interface IFieldValidationResult : IValidationResult
     {
-        string PropertyName { get; }
     }
 
     public class FieldValidationResult : IFieldValidationResult
     {
-        private FieldValidationResult(string propertyName, string message)
+        private FieldValidationResult(string message)
         {
-            PropertyName = propertyName;
             Message = message;
         }
 
-        public string PropertyName { get; }
         public string Message { get; }
 
         public static FieldValidationResult CreateError(PropertyData property, string message)
         {
-            return new FieldValidationResult(property.Name, message);
+            return new FieldValidationResult(message);
         }
     }
 

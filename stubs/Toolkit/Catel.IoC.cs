@@ -103,7 +103,6 @@ namespace Catel.IoC
     public interface ITypeFactory
     {
         T CreateInstance<T>();
-        object CreateInstance(Type type);
         T CreateInstanceWithParametersAndAutoCompletion<T>(params object[] parameters);
     }
 

@@ -16,24 +16,15 @@ namespace Catel
 {
     public abstract class BootstrapperBase : Microsoft.Practices.Prism.Bootstrapper
     {
-        /// <summary>A null locator means the default one.</summary>
         protected BootstrapperBase(IServiceLocator serviceLocator)
         {
-            Container = serviceLocator ?? ServiceLocator.Default;
         }
-
-        protected IServiceLocator Container { get; }
     }
 
     public abstract class BootstrapperBase<TShell> : BootstrapperBase where TShell : DependencyObject
     {
         protected BootstrapperBase(IServiceLocator serviceLocator = null) : base(serviceLocator)
         {
-        }
-
-        protected override DependencyObject CreateShell()
-        {
-            return Container.ResolveType<ITypeFactory>().CreateInstance<TShell>();
         }
     }
 }
