@@ -235,8 +235,8 @@ namespace NetExamClient.Tests
                 string defaultText = null;
                 exam.Client.ExecuteInterrupt += () => interrupted = true;
                 exam.Client.Shutdown += () => shutdown = true;
-                exam.Client.ExecuteDefault += text => defaultText = text;
                 exam.StartExam();
+                exam.Client.ExecuteDefault += text => defaultText = text;
 
                 exam.Command("timer 1 05:00");
                 exam.Until(() => exam.Client.GetTimeOut() <= TimeSpan.FromMinutes(5));
