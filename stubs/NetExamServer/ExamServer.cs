@@ -197,7 +197,7 @@ namespace NetExamServer
             {
                 Log(id, "Unregister");
                 // A workplace whose number was refused has no registration to drop.
-                var w = int.TryParse(id, out var n) ? _workplaces.ElementAtOrDefault(n - 1) : null;
+                var w = Lookup(id);
                 if (w != null) w.PcId = null;
             }
         }
@@ -386,11 +386,14 @@ namespace NetExamServer
             return images;
         }
 
+        private Workplace Lookup(string id)
+        {
+            return int.TryParse(id, out var n) && n >= 1 && n <= _workplaces.Length ? _workplaces[n - 1] : null;
+        }
+
         private Workplace Find(string id)
         {
-            return int.TryParse(id, out var n) && n >= 1 && n <= _workplaces.Length
-                ? _workplaces[n - 1]
-                : throw Refuse(new ArgumentOutOfRangeException("id", id, $"Workplaces are numbered 1..{_workplaces.Length}"));
+            return Lookup(id) ?? throw Refuse(new ArgumentOutOfRangeException("id", id, $"Workplaces are numbered 1..{_workplaces.Length}"));
         }
 
         private static FaultException<ExceptionDetail> Refuse(Exception e)
