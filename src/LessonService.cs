@@ -161,7 +161,7 @@ namespace NetExamClient
                 questions.Add(questionViewModel);
             }
 
-            questionViewModels.ReplaceRange(questions);
+            questionViewModels?.ReplaceRange(questions);
         }
 
         /// <summary>
@@ -556,14 +556,14 @@ namespace NetExamClient
         public void ShowResultOrContinueExam()
         {
             _srvClient.WaitTasks();
-            // Only a finished lesson or a running bonus round proceeds: a bonus round asks for the
+            // Only a finished lesson or a granted bonus round proceeds: a bonus round asks for the
             // bonus ticket, a result shows the error view.
             if (Status != ELessonStatus.Fail &&
                 Status != ELessonStatus.Success &&
-                Status != ELessonStatus.ProcessingTicketBonus)
+                Status != ELessonStatus.TryMore)
                 return;
 
-            if (Status == ELessonStatus.ProcessingTicketBonus)
+            if (Status == ELessonStatus.TryMore)
             {
                 Logger.Info("ShowResultOrContinueExam: SetBonusTicketRequest");
                 SetBonusTicketRequest();

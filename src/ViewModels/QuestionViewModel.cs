@@ -588,7 +588,10 @@ namespace NetExamClient.ViewModels
 
             // The target question is reported as viewed only for an index inside the list.
             if ((index >= 0) && (index < QuestionsListViewModel.Questions.Count))
-                SrvClient.SetViewQuestion(QuestionsListViewModel.Questions[index].QuestionContract.ID, QuestionContract.Num, isBonus, true);
+            {
+                var target = QuestionsListViewModel.Questions[index].QuestionContract;
+                SrvClient.SetViewQuestion(target.ID, target.Num, LessonService.IsBonus(target.ID), true);
+            }
 
             // The question being left is closed first, so an unconfirmed selection on it is
             // dropped before the page changes.

@@ -62,7 +62,7 @@ namespace NetExamClient.ViewModels
         /// <summary>
         /// Register the Questions property so it is known in the class.
         /// </summary>
-        public static readonly PropertyData QuestionsProperty = RegisterProperty("Questions", typeof(FastObservableCollection<QuestionViewModel>), new FastObservableCollection<QuestionViewModel>());
+        public static readonly PropertyData QuestionsProperty = RegisterProperty("Questions", typeof(FastObservableCollection<QuestionViewModel>), () => new FastObservableCollection<QuestionViewModel>());
 
         /// <summary>
         /// Register the CurrentQuestion property so it is known in the class.

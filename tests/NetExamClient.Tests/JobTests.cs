@@ -91,6 +91,8 @@ namespace NetExamClient.Tests
                 Assert.Same(questionsList.Questions[0], questionsList.CurrentQuestion);
                 Assert.Equal(TimeSpan.FromMinutes(20), questionsList.TimeOut);
                 exam.Logged("[1] ResetTimer");
+                exam.Lesson.AddOrReplaceTicket(null);
+                Assert.Empty(exam.Create<QuestionsListViewModel>().Questions);
             }
         }
 

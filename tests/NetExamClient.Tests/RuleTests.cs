@@ -111,7 +111,8 @@ namespace NetExamClient.Tests
                 exam.Lesson.ValidateLesson();
                 exam.Client.SetClientStatus(ClientTestingStatus.Fail);
                 Assert.Equal(ELessonStatus.TryMore, exam.Lesson.Status);
-                exam.Client.SetClientStatus(ClientTestingStatus.ProcessingBonusTicket);
+                // The list's «Продолжить» asks for the bonus ticket.
+                exam.Lesson.ShowResultOrContinueExam();
                 Assert.Equal(ELessonStatus.ProcessingTicketBonus, exam.Lesson.Status);
             }
         }
@@ -140,6 +141,9 @@ namespace NetExamClient.Tests
 
                 Assert.False(first.GoToPreviewQuestionCommand.CanExecute());
                 Assert.True(first.GoToNextQuestionCommand.CanExecute());
+                // The server is told which question is viewed (the main window's page switch then fails on Mono).
+                Assert.Throws<NullReferenceException>(() => first.GoToNextQuestionCommand.Execute());
+                exam.Logged($"SetViewQuestion q{questionsList.Questions[1].QuestionContract.Num} bonus=False True");
                 Assert.False(last.GoToNextQuestionCommand.CanExecute());
                 exam.Mark(4);
                 Assert.False(first.GoToNextQuestionCommand.CanExecute());
