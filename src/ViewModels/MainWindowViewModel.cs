@@ -263,7 +263,6 @@ namespace NetExamClient.ViewModels
 			_srvClient.SaveState += OnSaveState;
 			_srvClient.Shutdown += OnShutdown;
 			_srvClient.ExecuteInterrupt += OnExecuteInterrupt;
-			WorkPlaceNum = srvClient.WorkPlaceNum;
 
 			// With no text from the server yet, the status shows the no-connection message.
 			OnExecuteDefault(_localizationService.GetValueOrDefault("SrvClient.NoConnectServer", "Нет подключения к серверу."));
@@ -275,6 +274,7 @@ namespace NetExamClient.ViewModels
 			// reported as bad connection settings and also ends the application.
 			try
 			{
+				WorkPlaceNum = srvClient.WorkPlaceNum;
 				if (_srvClient.WorkPlaceNum < 1)
 				{
 					_msgWindowService.Show(_localizationService.GetValueOrDefault("MainWindow.NumberWorkPlace", "Номер рабочего места введен неверно. Введите значение от 1 до максимально допустимого для вашей лицензии."), "", MsgWindowType.Error);
