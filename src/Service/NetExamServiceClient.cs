@@ -65,7 +65,7 @@ namespace NetExamClient.Service
         private readonly ManualResetEventSlim _eventsThreadStopEvent = new ManualResetEventSlim(false);
         private readonly TimeSpan _serverSideEventsFetchTimeout = TimeSpan.FromSeconds(3);
         private readonly Forward.Toolkit.LazyEx<ChannelFactory<WCF.INetExamService>> _service;
-        private readonly PropertyInfo _hresult = typeof(Exception).GetProperty("HResult", BindingFlags.Instance | BindingFlags.NonPublic);
+        private readonly PropertyInfo _hresult = typeof(Exception).GetProperty("HResult", BindingFlags.Instance | BindingFlags.Public);
 
         #endregion
 
@@ -288,6 +288,8 @@ namespace NetExamClient.Service
             {
                 Logger.Error("[{0}] SendUserAnswer: no endpoint", _serviceSettings.WorkPlaceNum);
                 OnConnectionLost();
+
+                throw;
             }
 
             catch (System.TimeoutException)
@@ -866,7 +868,7 @@ namespace NetExamClient.Service
                         _hasShownServerBusy = false;
                         int HResult = (int) _hresult.GetValue(exception, null);
 
-                        if (HResult == 0x80131501)
+                        if (HResult == unchecked((int) 0x80131501))
                         {
                             _hasShownConnectionLost = true;
                             interval = 1000;
