@@ -129,6 +129,7 @@ namespace NetExamClient.Settings
         public void ReadSettings()
         {
             // A missing file leaves the table empty, so the defaults from CurrentRow apply.
+            _settingsFile.Clear();
             if (File.Exists(FullPathFile)) 
                 _settingsFile.ReadXml(FullPathFile);
         }

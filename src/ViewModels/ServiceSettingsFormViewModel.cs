@@ -63,10 +63,8 @@ namespace NetExamClient.ViewModels
             }
 
             //проверка корректности введенного порта
-            if (Port is null or < 1)
+            if (Port is null or < 1 or > 65535)
             {
-                // Only the lower bound is checked. In TryConnect a port above 65535 makes
-                // UriBuilder throw inside the try, and that message ends up in TestResultText.
                 validationResults.Add(FieldValidationResult.CreateError(PortProperty, _localizationService.GetValueOrDefault("ServiceSettingsForm.WrongPort", "Номер порта введен неверно.")));
             }
 
