@@ -451,7 +451,7 @@ namespace NetExamClient.ViewModels
         }
 
         /// <summary>
-        ///     lick on GoToQuestionList button.
+        ///     Click on GoToQuestionList button.
         /// </summary>
         private void GoToQuestionList()
         {
@@ -488,20 +488,20 @@ namespace NetExamClient.ViewModels
                 && LessonService.Status != ELessonStatus.WaitIsItYou;
         }
 
-        Command _goToPreviewQuestionCommand;
+        Command _goToPreviousQuestionCommand;
 
         /// <summary>
-        ///     Gets the GoToPreviewQuestion command.
+        ///     Gets the GoToPreviousQuestion command.
         /// </summary>
-        public Command GoToPreviewQuestionCommand
+        public Command GoToPreviousQuestionCommand
         {
-            get { return _goToPreviewQuestionCommand ?? (_goToPreviewQuestionCommand = new Command(GoToPreviewQuestion, CanGoToPreviewQuestion)); }
+            get { return _goToPreviousQuestionCommand ?? (_goToPreviousQuestionCommand = new Command(GoToPreviousQuestion, CanGoToPreviousQuestion)); }
         }
 
         /// <summary>
-        ///     Lick on GoToPreviewQuestion button.
+        ///     Click on GoToPreviousQuestion button.
         /// </summary>
-        private void GoToPreviewQuestion()
+        private void GoToPreviousQuestion()
         {
             Logger.Info("Клик на перейти к предыдущему вопросу");
 
@@ -511,9 +511,9 @@ namespace NetExamClient.ViewModels
         }
 
         /// <summary>
-        ///     GoToPreviewQuestion comand request status.
+        ///     GoToPreviousQuestion comand request status.
         /// </summary>
-        private bool CanGoToPreviewQuestion()
+        private bool CanGoToPreviousQuestion()
         {
             var pos = FindPrevDontAnswerQuestion();
 
@@ -564,7 +564,7 @@ namespace NetExamClient.ViewModels
         }
 
         /// <summary>
-        ///     Lick on GoToNextQuestion button.
+        ///     Click on GoToNextQuestion button.
         /// </summary>
         private void GoToNextQuestion()
         {
@@ -647,14 +647,14 @@ namespace NetExamClient.ViewModels
             return pos;
         }
 
-        Command _GoToFirstUnansweredQuestionCommand;
+        Command _goToFirstUnansweredQuestionCommand;
 
         /// <summary>
         ///     Gets the GoToFirstUnansweredQuestion command.
         /// </summary>
         public Command GoToFirstUnansweredQuestionCommand
         {
-            get { return _GoToFirstUnansweredQuestionCommand ?? (_GoToFirstUnansweredQuestionCommand = new Command(GoToFirstUnansweredQuestion, CanGoToFirstUnansweredQuestion)); }
+            get { return _goToFirstUnansweredQuestionCommand ?? (_goToFirstUnansweredQuestionCommand = new Command(GoToFirstUnansweredQuestion, CanGoToFirstUnansweredQuestion)); }
         }
 
         /// <summary>
@@ -739,14 +739,14 @@ namespace NetExamClient.ViewModels
             CurrentAnswer.IsUserSelected = true;
 
             // Помечаем АннсверКонтракт как отвеченный
-            var answercontract = QuestionContract.Answers.First(a => a.Num == CurrentAnswer.Num);
-            if (answercontract != null)
-                answercontract.IsUserSelected = true;
+            var answerContract = QuestionContract.Answers.First(a => a.Num == CurrentAnswer.Num);
+            if (answerContract != null)
+                answerContract.IsUserSelected = true;
 
             Trace.WriteLine(string.Format("Answer(): Current Answer is ({0}) '{1}'", CurrentAnswer.Num, CurrentAnswer.Text));
 
             // Создаем список ответов и закрываем все open варианты ответа
-            var anss = new System.Collections.Generic.List<AnswerContract>();
+            var answerContracts = new System.Collections.Generic.List<AnswerContract>();
 
             // The answer counts as methodic when the loaded ticket does not contain this question.
             // It is false when Ticket or its Questions is null.
@@ -758,8 +758,7 @@ namespace NetExamClient.ViewModels
                 {
                     // An answer that fails to convert is logged and left out, so the list sent can
                     // be shorter than Answers.
-                    var ansCon = answer.ToContract();
-                    anss.Add(ansCon);
+                    answerContracts.Add(answer.ToContract());
                 }
                 catch (Exception ex)
                 {
@@ -769,7 +768,7 @@ namespace NetExamClient.ViewModels
 
             // Every answer of the question is sent with its selection flag, not only the chosen
             // one.
-            LessonService.SendAnswer(anss, Num, isMetodic);
+            LessonService.SendAnswer(answerContracts, Num, isMetodic);
 
             // Возвращемся к экрану вопросов
             GoToQuestionListCommand.Execute();
@@ -1017,8 +1016,7 @@ namespace NetExamClient.ViewModels
                 {
                     // Each answer view model is closed synchronously, one after another, before
                     // the collection is emptied.
-                    var res = answer.CloseViewModelAsync(null);
-                    res.Wait();
+                    answer.CloseViewModelAsync(null).Wait();
                 }
 
                 Answers.Clear();

@@ -48,7 +48,7 @@ namespace NetExamClient.ViewModels
 
         #endregion
 
-        #region Propertie
+        #region Properties
         /// <summary>
         /// Register the LessonModel property so it is known in the class.
         /// </summary>
@@ -289,8 +289,8 @@ namespace NetExamClient.ViewModels
             {
                 // Throws if CurrentQuestion is null or not in Questions. At the first question the
                 // current question itself is returned, so 'previous' at index 0 stays on index 0.
-                var intPrevQ = Questions.IndexOf(Questions.First(q => q == CurrentQuestion)) - 1;
-                return intPrevQ >= 0 ? Questions[intPrevQ] : CurrentQuestion;
+                var prevIndex = Questions.IndexOf(Questions.First(q => q == CurrentQuestion)) - 1;
+                return prevIndex >= 0 ? Questions[prevIndex] : CurrentQuestion;
             }
         }
         /// <summary>
@@ -302,8 +302,8 @@ namespace NetExamClient.ViewModels
             {
                 // Same precondition as PrevQuestion. At the last question, for example index 19 of
                 // 20, the current question is returned.
-                var intPrevQ = Questions.IndexOf(Questions.First(q => q == CurrentQuestion)) + 1;
-                return intPrevQ < Questions.Count ? Questions[intPrevQ] : CurrentQuestion;
+                var nextIndex = Questions.IndexOf(Questions.First(q => q == CurrentQuestion)) + 1;
+                return nextIndex < Questions.Count ? Questions[nextIndex] : CurrentQuestion;
             }
         }        
 

@@ -139,7 +139,7 @@ namespace NetExamClient.Tests
                 Assert.Equal(new[] {false, false, false}, first.Answers.Select(a => a.IsUserSelected));
                 Assert.Equal(4, questionsList.NotAnsweredCount);
 
-                Assert.False(first.GoToPreviewQuestionCommand.CanExecute());
+                Assert.False(first.GoToPreviousQuestionCommand.CanExecute());
                 Assert.True(first.GoToNextQuestionCommand.CanExecute());
                 // The server is told which question is viewed (the main window's page switch then fails on Mono).
                 Assert.Throws<NullReferenceException>(() => first.GoToNextQuestionCommand.Execute());
