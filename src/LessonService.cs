@@ -173,7 +173,6 @@ namespace NetExamClient
                 _srvClient.TicketBonus?.Return(x => x.Questions.Where(q => BonusBlocks.Contains(q.BlockNum)).ToList());
             Logger.Trace("QLVM: LessonService.BonusBlocks {0}", BonusBlocks.Count);
             Logger.Trace("QLVM: bonusQuestions {0}", bonusQuestions.Count);
-            ITypeFactory typeFactory = this.GetTypeFactory();
             var questions = new FastObservableCollection<QuestionViewModel>();
             // Bonus questions are numbered after the main ticket's questions.
             var num = questionViewModels.Count;
@@ -333,13 +332,12 @@ namespace NetExamClient
         {
             // The lesson is over once every relevant question has at least one selected answer; a
             // missing ticket counts as not finished.
-            var result = TryMore
+            return TryMore
                 ? _srvClient.TicketBonus.With(x => x.Questions)
                       .Return(x => x.Where(q => _bonusBlocks.Contains(q.BlockNum))
                                     .Count(q => !q.Answers.Any(a => a.IsUserSelected)) == 0, false)
                 : _srvClient.Ticket.With(x => x.Questions)
                       .Return(x => x.Count(q => !q.Answers.Any(a => a.IsUserSelected)) == 0, false);
-            return result;
         }
 
         /// <summary>
@@ -625,7 +623,7 @@ namespace NetExamClient
             }
         }
 
-        public delegate void QuestionAnsweredHandler(AnswerContract timeOut);
+        public delegate void QuestionAnsweredHandler(AnswerContract answer);
 
         public delegate void StatusChangedHandler(ELessonStatus state);
 

@@ -169,12 +169,4 @@ namespace Catel.IoC
     {
         public static IDependencyResolver DefaultDependencyResolver => (IDependencyResolver)ServiceLocator.Default;
     }
-
-    public static class TypeFactoryExtensions
-    {
-        public static ITypeFactory GetTypeFactory(this object obj)
-        {
-            return TypeFactory.Default;
-        }
-    }
 }
