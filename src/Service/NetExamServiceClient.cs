@@ -129,8 +129,6 @@ namespace NetExamClient.Service
 
         public System.Boolean Initialize(System.String computerName, System.String pcUniqueId)
         {
-            Boolean retval;
-
             try
             {
                 var result = false;
@@ -144,7 +142,7 @@ namespace NetExamClient.Service
 
                 OnConnectionEstablished();
 
-                retval = result;
+                return result;
             }
 
             catch (System.ServiceModel.EndpointNotFoundException)
@@ -168,15 +166,11 @@ namespace NetExamClient.Service
                 Logger.Error(exception, "Initialize");
                 throw;
             }
-
-            return retval;
         }
 
         [DebuggerStepThrough]
         public System.Boolean CanInitialize(System.String computerName, System.String pcUniqueId)
         {
-            Boolean retval;
-
             try
             {
                 var result = false;
@@ -190,7 +184,7 @@ namespace NetExamClient.Service
 
                 OnConnectionEstablished();
 
-                retval = result;
+                return result;
             }
 
             catch (System.ServiceModel.EndpointNotFoundException)
@@ -214,8 +208,6 @@ namespace NetExamClient.Service
                 Logger.Error(exception, "CanInitialize");
                 throw;
             }
-
-            return retval;
         }
 
         public void ItIsMe(WCF.ClientInfo clientInfo)
@@ -309,14 +301,13 @@ namespace NetExamClient.Service
 
         public System.Collections.Generic.List<WCF.ImageContract> GetImages(System.String id, System.Boolean bonusTicket)
         {
-            List<WCF.ImageContract> retval;
             try
             {
                 Logger.Debug($"[{_serviceSettings.WorkPlaceNum}] GetImages");
                 var images = new List<WCF.ImageContract>();
                 CallServer(x => images.AddRange(x.GetImages(id, bonusTicket)));
                 OnConnectionEstablished();
-                retval = images;
+                return images;
             }
 
             catch (EndpointNotFoundException)
@@ -339,8 +330,6 @@ namespace NetExamClient.Service
                 Logger.Error(exception, "SendActiveBonusBlock");
                 throw;
             }
-
-            return retval;
         }
         public IAsyncResult BeginGetImages(string id, bool bonusTicket, AsyncCallback callback, object asyncState)
             => throw new Exception("BeginGetImages");
@@ -349,14 +338,13 @@ namespace NetExamClient.Service
         
         public List<Guid> GetImagesHashes(string id, bool bonusTicket)
         {
-            List<Guid> retval;
             try
             {
                 Logger.Debug($"[{_serviceSettings.WorkPlaceNum}] GetImagesHashes");
                 var guids = new List<Guid>();
                 CallServer(x => guids.AddRange(x.GetImagesHashes(id, bonusTicket)));
                 OnConnectionEstablished();
-                retval = guids;
+                return guids;
             }
 
             catch (EndpointNotFoundException)
@@ -379,19 +367,16 @@ namespace NetExamClient.Service
                 Logger.Error(exception, "SendActiveBonusBlock");
                 throw;
             }
-
-            return retval;
         }
 
         public List<WCF.ImageContract> GetImage(Guid[] guids, bool bonusTicket)
         {
-            List<WCF.ImageContract> retval;
             try
             {
                 var images = new List<WCF.ImageContract>();
                 CallServer(x => images.AddRange(x.GetImage(guids, bonusTicket)));
                 OnConnectionEstablished();
-                retval = images;
+                return images;
             }
 
             catch (EndpointNotFoundException)
@@ -414,8 +399,6 @@ namespace NetExamClient.Service
                 Logger.Error(exception, "SendActiveBonusBlock");
                 throw;
             }
-
-            return retval;
         }
 
         public void SendActiveBonusBlock(System.String id, List<System.Int32> blocks)
@@ -581,8 +564,7 @@ namespace NetExamClient.Service
         {
             try
             {
-                Action<WCF.INetExamService> executor = x => x.Ping();
-                CallServer(executor);
+                CallServer(x => x.Ping());
                 OnConnectionEstablished();
             }
 
@@ -676,14 +658,13 @@ namespace NetExamClient.Service
 
         public SharedNetExam.TicketDetails GetTicketDetails(System.String id)
         {
-            SharedNetExam.TicketDetails retval;
             try
             {
                 Logger.Debug("[{0}] GetTicketDetails", id);
                 SharedNetExam.TicketDetails details = null;
                 CallServer(x => { details = x.GetTicketDetails(id); });
                 OnConnectionEstablished();
-                retval = details;
+                return details;
             }
 
             catch (EndpointNotFoundException)
@@ -706,20 +687,17 @@ namespace NetExamClient.Service
                 Logger.Error(exception, "GetServerVersion");
                 throw;
             }
-
-            return retval;
         }
 
         public SharedNetExam.EServerVersion GetServerVersion()
         {
-            SharedNetExam.EServerVersion retval;
             try
             {
                 Logger.Debug("[{0}] GetServerVersion", _serviceSettings.WorkPlaceNum);
                 var version = default(SharedNetExam.EServerVersion);
                 CallServer(x => { version = x.GetServerVersion(); });
                 OnConnectionEstablished();
-                retval = version;
+                return version;
             }
 
             catch (EndpointNotFoundException)
@@ -742,8 +720,6 @@ namespace NetExamClient.Service
                 Logger.Error(exception, "GetServerVersion");
                 throw;
             }
-
-            return retval;
         }
 
         private Boolean _hasShownConnectionLost;
@@ -866,9 +842,9 @@ namespace NetExamClient.Service
                         Logger.Error(exception, "CommunicationException");
 
                         _hasShownServerBusy = false;
-                        int HResult = (int) _hresult.GetValue(exception, null);
+                        int hResult = (int) _hresult.GetValue(exception, null);
 
-                        if (HResult == unchecked((int) 0x80131501))
+                        if (hResult == unchecked((int) 0x80131501))
                         {
                             _hasShownConnectionLost = true;
                             interval = 1000;
@@ -1057,49 +1033,49 @@ namespace NetExamClient.Service
 
         private void InvokeHandlers(IEnumerable<EventBase> result)
         {
-            Action invokator = () => { };
+            Action invoker = () => { };
 
             foreach (var item in result)
             {
                 if (item is AssignStudentEvent)
                 {
                     var assignStudentEvent = item as AssignStudentEvent;
-                    invokator = invokator + new Action(() => _eventHandlers.OnStudentSet(assignStudentEvent.Student));
+                    invoker = invoker + new Action(() => _eventHandlers.OnStudentSet(assignStudentEvent.Student));
                     continue;
                 }
 
                 if (item is CloseClientAppEvent)
                 {
-                    invokator = invokator + new Action(() => _eventHandlers.OnCloseAppRequest());
+                    invoker = invoker + new Action(() => _eventHandlers.OnCloseAppRequest());
                     continue;
                 }
 
                 if (item is SwitchPCOffEvent)
                 {
-                    invokator = invokator + new Action(() => _eventHandlers.OnSwitchPCOffRequest());
+                    invoker = invoker + new Action(() => _eventHandlers.OnSwitchPCOffRequest());
                     continue;
                 }
 
                 if (item is InterruptExamEvent)
                 {
                     InterruptExamEvent interruptExamEvent = item as InterruptExamEvent;
-                    invokator = invokator + new Action(() => _eventHandlers.OnInterruptExam(interruptExamEvent.Force));
+                    invoker = invoker + new Action(() => _eventHandlers.OnInterruptExam(interruptExamEvent.Force));
                     continue;
                 }
                 if (item is SessionFinishedEvent)
                 {
-                    invokator = invokator + new Action(() => _eventHandlers.OnSessionFinished());
+                    invoker = invoker + new Action(() => _eventHandlers.OnSessionFinished());
                     continue;
                 }
                 if (item is UpdateTimerEvent)
                 {
                     var timeoutEvent = item as UpdateTimerEvent;
-                    invokator = invokator + new Action(() => _eventHandlers.OnTimeoutUpdated(timeoutEvent.Timeout));
+                    invoker = invoker + new Action(() => _eventHandlers.OnTimeoutUpdated(timeoutEvent.Timeout));
                     continue;
                 }
             }
 
-            ThreadPool.QueueUserWorkItem(o => invokator());
+            ThreadPool.QueueUserWorkItem(o => invoker());
         }
 
         private static Boolean IsWindowsXP
@@ -1124,10 +1100,8 @@ namespace NetExamClient.Service
         {
             EndpointIdentity endpointIdentity = EndpointIdentity.CreateDnsIdentity("NetExamSrv");
 
-            EndpointAddress endpointAddress = new EndpointAddress(remoteAddress,
-                                                                   endpointIdentity);
-
-            return endpointAddress;
+            return new EndpointAddress(remoteAddress,
+                                       endpointIdentity);
         }
 
         private void OnChannelCorrupted(object sender, EventArgs e)
