@@ -111,10 +111,10 @@ namespace NetExamClient.ViewModels
 
         #region StartExamCommand
 
-        private Command _startExamCommandCommand;
+        private Command _startExamCommand;
 
         public Command StartExam =>
-            _startExamCommandCommand ?? (_startExamCommandCommand =
+            _startExamCommand ?? (_startExamCommand =
                 new Command(StartExamCommand, CanStartExamCommand));
 
         private void StartExamCommand()
@@ -181,14 +181,12 @@ namespace NetExamClient.ViewModels
 
             // The lesson is reset before the ticket request is issued.
             _lessonService.NewLesson();
-            var t = _srvClient.LoadTicket();
-
-            return t;
+            return _srvClient.LoadTicket();
         }
 
-        private void OnExecuteIsItYou(ClientInfo clientinfo)
+        private void OnExecuteIsItYou(ClientInfo clientInfo)
         {
-            Logger.Debug("OnExecuteIsItYou", clientinfo.Name);
+            Logger.Debug("OnExecuteIsItYou", clientInfo.Name);
             ShowInfoAndDownloadTicket();
         }
 

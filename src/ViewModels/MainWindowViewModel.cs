@@ -60,23 +60,23 @@ namespace NetExamClient.ViewModels
 		/// </summary>
 		private static void OnCurrentPageChanged(object sender, AdvancedPropertyChangedEventArgs args)
 		{
-			var view = sender as MainWindowViewModel;
-			if (view == null)
+			var viewModel = sender as MainWindowViewModel;
+			if (viewModel == null)
 				return;
 
-			view._prevPageService.SetPrevPage(args.OldValue as IViewModel);
+			viewModel._prevPageService.SetPrevPage(args.OldValue as IViewModel);
 			Logger.Debug("SetCurrPage " + args.NewValue?.GetType().Name);
 			if (args.NewValue is QuestionViewModel)
 			{
-				view.OnExecuteViewQuestion();
+				viewModel.OnExecuteViewQuestion();
 			}
             else if (args.NewValue is QuestionsListViewModel)
             {
-                view.OnExecuteQuestionList();
+                viewModel.OnExecuteQuestionList();
             }
             else if (args.NewValue is ResultPageViewModel value)
             {
-                view.OnExecuteResultPage(value.ResultPageType);
+                viewModel.OnExecuteResultPage(value.ResultPageType);
             }
 		}
 
@@ -237,7 +237,7 @@ namespace NetExamClient.ViewModels
         }
 
         public MainWindowViewModel(LessonModel lessonModel, ISrvClient srvClient, ClientControlModel clientControlModel, 
-			IMsgWindowService msgWindowServiceService, ITypeFactory typeFactory, IPrevPageService prevPageService,
+			IMsgWindowService msgWindowService, ITypeFactory typeFactory, IPrevPageService prevPageService,
 			ILocalizationService localizationService, IProductConfiguration productConfiguration)
 		{
 			LessonModel = lessonModel;
@@ -247,7 +247,7 @@ namespace NetExamClient.ViewModels
 			_prevPageService = prevPageService;
 			_localizationService = localizationService;
 			_productConfiguration = productConfiguration;
-			_msgWindowService = msgWindowServiceService;
+			_msgWindowService = msgWindowService;
 			_typeFactory = typeFactory;
 			_defaultPageViewModel = typeFactory.CreateInstance<DefaultPageViewModel>();
 			// A page is set before any server event is subscribed, so CurrentPage is never null
@@ -482,9 +482,9 @@ namespace NetExamClient.ViewModels
             }
             else
             {
-                var divideWeltetorBlocksName = DivideWeltetorBlocksName.DivideBlocksNameByCategories(_srvClient.GetTicketDetails().BlockList);
-                ShipTypeCategories = divideWeltetorBlocksName.Item1;
-                ShipRegionCategories = divideWeltetorBlocksName.Item2;
+                var categoryBlocksNames = DivideWeltetorBlocksName.DivideBlocksNameByCategories(_srvClient.GetTicketDetails().BlockList);
+                ShipTypeCategories = categoryBlocksNames.Item1;
+                ShipRegionCategories = categoryBlocksNames.Item2;
             }
 				
 	        allBlocksName = _srvClient.GetTicketDetails().BlockList;
