@@ -40,7 +40,7 @@ namespace NetExamClient
 
             // запускаем загрузчик приложения
             Catel.BootstrapperBase bootstrapper = e.Args.Any(s => s.Contains("-settings"))
-                ? (Catel.BootstrapperBase)new SettingsApplicationBootstrapper()
+                ? new SettingsApplicationBootstrapper()
                 : new MainApplicationBootstrapper(null);
 
 

@@ -134,8 +134,7 @@ namespace NetExamClient
                 }
                 // Shell can still be null or not a Window if registration completes before the
                 // shell exists; delayed initialization is then skipped.
-                DependencyObject shellRef = Shell;
-                if (shellRef is Window shell)
+                if (Shell is Window shell)
                 {
                     // Queued on the dispatcher so the view model runs only after the current work
                     // on the UI thread finishes.

@@ -29,7 +29,7 @@ namespace NetExamClient
         /// <summary>
         /// No service locator is passed; registrations below go to Catel's default locator.
         /// </summary>
-        public SettingsApplicationBootstrapper() : base((IServiceLocator)null)
+        public SettingsApplicationBootstrapper() : base(null)
         {
         }
 
@@ -44,20 +44,20 @@ namespace NetExamClient
                 Catel.Logging.LogManager.AddListener(new Forward.NetExam.NLogCatelListener());
                 Logger.Trace("ConfigureContainer");
 
-                var dependencyResolver = Catel.IoC.ServiceLocator.Default;
-                dependencyResolver.RegisterType<ILocalizationProvider, Language>();
-                dependencyResolver.RegisterType<ILocalizationService, LocalizationService>();
-                dependencyResolver.RegisterType<IMsgWindowService, MsgWindowServiceImpl>();
-                dependencyResolver.RegisterType<IServiceSettings, ServiceSettings>();
+                var serviceLocator = Catel.IoC.ServiceLocator.Default;
+                serviceLocator.RegisterType<ILocalizationProvider, Language>();
+                serviceLocator.RegisterType<ILocalizationService, LocalizationService>();
+                serviceLocator.RegisterType<IMsgWindowService, MsgWindowServiceImpl>();
+                serviceLocator.RegisterType<IServiceSettings, ServiceSettings>();
                 // The comparison is exact and case-sensitive; a missing key or any other value
                 // selects the NetExam configuration.
                 if (ConfigurationManager.AppSettings["exam_mode"] == "WELTETOR")
                 {
-                    dependencyResolver.RegisterType<IProductConfiguration, WeltetorProductConfiguration>();
+                    serviceLocator.RegisterType<IProductConfiguration, WeltetorProductConfiguration>();
                 }
                 else
                 {
-                    dependencyResolver.RegisterType<IProductConfiguration, NetExamProductConfiguration>();
+                    serviceLocator.RegisterType<IProductConfiguration, NetExamProductConfiguration>();
                 }
 
                 // view models
@@ -77,8 +77,7 @@ namespace NetExamClient
 
         protected override DependencyObject CreateShell()
         {
-            var mainWindow = new ServiceSettingsForm();
-            return mainWindow;
+            return new ServiceSettingsForm();
         }
 
         protected override void InitializeShell()
