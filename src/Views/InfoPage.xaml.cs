@@ -97,15 +97,15 @@ namespace NetExamClient.Views
                 var doc = (HTMLDocument) browser.Document;
 
                 Logger.Trace("I: BrowserOnNavigated: doc");
-                var kategoryElement = doc.getElementById("Category");
-                if (kategoryElement != null)
+                var categoryElement = doc.getElementById("Category");
+                if (categoryElement != null)
                 {
                     Logger.Trace("I: BrowserOnNavigated: category");
-                    var str = kategoryElement.innerHTML;
+                    var str = categoryElement.innerHTML;
                     Logger.Trace("I: BrowserOnNavigated: innerHtml");
                     // The element's HTML is the format string, so a literal brace in the page
                     // makes string.Format throw.
-                    kategoryElement.innerHTML = string.Format(str, studentVM.StudentCategory);
+                    categoryElement.innerHTML = string.Format(str, studentVM.StudentCategory);
                     Logger.Trace("I: BrowserOnNavigated: category.innerHTML");
                 }
 

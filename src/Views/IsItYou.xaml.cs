@@ -14,7 +14,7 @@ namespace NetExamClient.Views
             InitializeComponent();
         }
 
-        private void InfoPage_OnLoaded(object sender, RoutedEventArgs e)
+        private void IsItYou_OnLoaded(object sender, RoutedEventArgs e)
         {
             // Each load puts both logical and keyboard focus on OK, so keys reach it first.
             BtnOk.Focus();
