@@ -8,7 +8,7 @@ using Xunit;
 
 namespace NetExamClient.Tests
 {
-    /// <summary> The rules the jobs rest on. </summary>
+    /// <summary> The rules the workflows rest on. </summary>
     public class RuleTests
     {
         [Fact]

@@ -10,8 +10,8 @@ using Xunit;
 
 namespace NetExamClient.Tests
 {
-    /// <summary> One test a job, through the program's classes joined as the program joins them. </summary>
-    public class JobTests
+    /// <summary> One test per workflow of the client, through its classes joined as the program joins them. </summary>
+    public class WorkflowTests
     {
         private static void Student(XElement data, params (string Name, string Value)[] attributes)
         {
